@@ -228,12 +228,12 @@ namespace POSTSender
 
 		public void setSaveProxyPassword(bool saveFlag)
 		{
-			this.saveProxyPassword = saveFlag;
 			if (!saveFlag)
 			{
-				// This clears the in-memory password.
+				// This clears the password in memory and, while saving is still on, in the registry.
 				this.setProxyPassword("");
 			}
+			this.saveProxyPassword = saveFlag;
 		}
 
 		public void setUseProxy(bool useFlag)

@@ -67,6 +67,18 @@ namespace POSTSender.Tests
 		}
 
 		[Fact]
+		public void TurningSavingOffForgetsTheStoredProxyPassword()
+		{
+			PostSender sender = new PostSender();
+			sender.setSaveProxyPassword(true);
+			sender.setProxyPassword("x1");
+			sender.setSaveProxyPassword(false);
+			PostSender next = new PostSender();
+			Assert.Equal("", next.getProxyPassword());
+			Assert.False(next.getSaveProxyPassword());
+		}
+
+		[Fact]
 		public void ConstructorReadsStoredValuesByItsRules()
 		{
 			using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(key))
