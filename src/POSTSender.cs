@@ -109,8 +109,7 @@ namespace POSTSender
 		{
 			if (this.useProxy)
 			{
-				// Proxy host and port are passed here, but sendDocument does not read proxyAdress
-				// or proxyPort.
+				// proxyHost is empty, so sendDocument uses the default proxy with these credentials.
 				return this.sendDocument(this.login, password, "https://bus.gov.ru/gmu-integration-web/services/upload", this.proxyUser, this.proxyPassword, this.proxyHost, 0, fileName);
 			}
 			return this.sendDocument(this.login, password, "https://bus.gov.ru/gmu-integration-web/services/upload", null, null, null, 0, fileName);
@@ -147,8 +146,14 @@ namespace POSTSender
 			sb.AppendLine(document);
 			// A trailing "--" marks the closing boundary of the form.
 			sb.AppendLine("--_N-xfvnZWpeN9_oiHLhkYN0XpVlWtm1guiKS0a--");
-			// This checks the instance flag, not whether proxy arguments were passed.
-			if (this.useProxy)
+			// A given proxy address is used with the given port; without one, the instance flag
+			// picks the default proxy or none.
+			if (!string.IsNullOrEmpty(proxyAdress))
+			{
+				request.Proxy = new WebProxy(proxyAdress, proxyPort);
+				request.Proxy.Credentials = new NetworkCredential(proxyLogin, proxyPassword);
+			}
+			else if (this.useProxy)
 			{
 				// The credentials are attached to the default proxy already set on the request.
 				request.Proxy.Credentials = new NetworkCredential(proxyLogin, proxyPassword);

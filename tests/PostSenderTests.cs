@@ -102,6 +102,10 @@ namespace POSTSender.Tests
 		{
 			string answer = new PostSender().sendDocument("user1", "secret", address, null, null, null, 0, Document("<doc>é</doc>"));
 			Assert.Equal("login=user1\npassword=secret\ndocument=<doc>é</doc>\n", answer);
+			// A given proxy is set on the request with its credentials; the stand-in, on loopback, bypasses it.
+			new PostSender().sendDocument("user1", "secret", "https://bus.gov.ru/", "proxyUser", "proxyPass", "proxy.invalid", 3128, Document("<doc/>"));
+			Assert.Equal(new Uri("http://proxy.invalid:3128/"), lastRequest.Proxy.GetProxy(new Uri("https://bus.gov.ru/")));
+			Assert.Equal("proxyPass", ((NetworkCredential)lastRequest.Proxy.Credentials).Password);
 		}
 
 		[Fact]
