@@ -110,9 +110,9 @@ namespace POSTSender
 			if (this.useProxy)
 			{
 				// proxyHost is empty, so sendDocument uses the default proxy with these credentials.
-				return this.sendDocument(this.login, password, "https://bus.gov.ru/gmu-integration-web/services/upload", this.proxyUser, this.proxyPassword, this.proxyHost, 0, fileName);
+				return this.sendDocument(this.login, password, adress, this.proxyUser, this.proxyPassword, this.proxyHost, 0, fileName);
 			}
-			return this.sendDocument(this.login, password, "https://bus.gov.ru/gmu-integration-web/services/upload", null, null, null, 0, fileName);
+			return this.sendDocument(this.login, password, adress, null, null, null, 0, fileName);
 		}
 
 		public string sendDocument(string login, string password, string adress, string proxyLogin, string proxyPassword, string proxyAdress, int proxyPort, string fileName)
@@ -198,7 +198,7 @@ namespace POSTSender
 
 		public string getAdress()
 		{
-			return "https://bus.gov.ru/gmu-integration-web/services/upload";
+			return adress;
 		}
 
 		public void setLogin(string login)
