@@ -45,6 +45,13 @@ namespace POSTSender.Tests
 		}
 
 		[Fact]
+		public void SaysItsVersionAndAddress()
+		{
+			Assert.Equal("CompileVersion=1.0.20120705", new PostSender().about());
+			Assert.Equal("https://bus.gov.ru/gmu-integration-web/services/upload", new PostSender().getAdress());
+		}
+
+		[Fact]
 		public void LoginIsRememberedAcrossInstances()
 		{
 			new PostSender().setLogin("user1");
